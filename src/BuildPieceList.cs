@@ -1,0 +1,11 @@
+using DrameVia;
+
+namespace DrameVia
+{
+    class BuildPieceList
+    {
+        public static string[] buildPieces = {
+        "piece_obeliskPortal_bal"
+        };
+    }
+}
