@@ -100,7 +100,7 @@ namespace DrameVia
 				ObjectDB.instance.m_items.Add(newPrefab);
 				Dictionary<int, GameObject>
 					localItemByHash = (Dictionary<int, GameObject>)typeof(ObjectDB).GetField("m_itemByHash", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ObjectDB.instance);
-				localItemByHash[newPrefab.name.GetHashCode()] = newPrefab;
+				localItemByHash[newPrefab.name.GetStableHashCode()] = newPrefab;
 			}
 			else
 			{
