@@ -92,12 +92,12 @@ public static class GameWorld
         return station;
     }
 
-    public static Player SpawnPlayer(long id, string name, Vector3 position)
+    public static Player SpawnPlayer(long id, Vector3 position)
     {
         var go = new GameObject("Player");
         go.AddComponent<ZNetView>();
         var player = go.AddComponent<Player>();
-        player.SetPlayerID(id, name);
+        player.SetPlayerID(id);
         player.transform.position = position;
         return player;
     }

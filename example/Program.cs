@@ -8,7 +8,7 @@ using UnityEngine;
 GameWorld.StartPlugin();
 GameWorld.Build();
 
-var player = GameWorld.SpawnPlayer(1, "Builder", Vector3.zero);
+var player = GameWorld.SpawnPlayer(1, Vector3.zero);
 var first = GameWorld.PlaceStone(new Vector3(0f, 0f, 5f));
 var second = GameWorld.PlaceStone(new Vector3(20f, 0f, 5f));
 Console.WriteLine("Hover: " + first.GetHoverText());

@@ -40,7 +40,7 @@ public static class World
     public static Player NewPlayer(Vector3 position = default)
     {
         Start();
-        return GameWorld.SpawnPlayer(nextPlayerId++, "Tester", position);
+        return GameWorld.SpawnPlayer(nextPlayerId++, position);
     }
 
     public static string Log(Action action)

@@ -48,16 +48,13 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public string m_lastMessage = "";
+    private long m_playerID;
 
     public override bool IsPlayer() => true;
 
-    public long GetPlayerID() => m_nview.IsValid() ? m_nview.GetZDO().GetLong("playerID") : 0;
+    public long GetPlayerID() => m_playerID;
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_nview.GetZDO().Set("playerID", playerID);
-        m_nview.GetZDO().Set("playerName", name);
-    }
+    public void SetPlayerID(long playerID) => m_playerID = playerID;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
