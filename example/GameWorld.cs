@@ -87,8 +87,8 @@ public static class GameWorld
     {
         var station = Prefab(name);
         station.AddComponent<ZNetView>();
-        station.AddComponent<Piece>().m_name = "$piece_" + name;
-        station.AddComponent<CraftingStation>().m_name = "$piece_" + name;
+        station.AddComponent<Piece>();
+        station.AddComponent<CraftingStation>();
         return station;
     }
 

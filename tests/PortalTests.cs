@@ -23,6 +23,13 @@ public class PortalTests
     {
         var (a, b, player) = LinkedPair();
         Assert.Equal("Stones linked", player.m_lastMessage);
+        a.m_visualConnected = new GameObject("connected");
+        a.m_visualUnconnected = new GameObject("unconnected");
+        a.m_visualPending = new GameObject("pending");
+        GameWorld.Use(a, player, KeyCode.LeftShift);
+        Assert.Equal(new[] { false, false, true }, new[] { a.m_visualConnected.activeSelf, a.m_visualUnconnected.activeSelf, a.m_visualPending.activeSelf });
+        GameWorld.Use(b, player, KeyCode.LeftShift);
+        Assert.Equal(new[] { true, false, false }, new[] { a.m_visualConnected.activeSelf, a.m_visualUnconnected.activeSelf, a.m_visualPending.activeSelf });
         Assert.NotEmpty(a.GetComponent<ZNetView>().GetZDO().GetString("bpp_portal_id"));
         Assert.Equal(b.GetPortalId(), a.GetLinkedPortalId());
         Assert.Equal(a.GetPortalId(), b.GetLinkedPortalId());

@@ -37,10 +37,10 @@ public static class World
         }
     }
 
-    public static Player NewPlayer(Vector3 position = default)
+    public static Player NewPlayer()
     {
         Start();
-        return GameWorld.SpawnPlayer(nextPlayerId++, position);
+        return GameWorld.SpawnPlayer(nextPlayerId++, Vector3.zero);
     }
 
     public static string Log(Action action)

@@ -12,10 +12,7 @@ public class Piece : MonoBehaviour
 
     public enum PieceCategory
     {
-        Misc,
-        Crafting,
-        Building,
-        Furniture
+        Misc
     }
 
     public class Requirement
@@ -51,7 +48,6 @@ public class ItemDrop : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 public class Smelter : MonoBehaviour

@@ -56,8 +56,6 @@ namespace UnityEngine
 
         public T[] LoadAllAssets<T>() where T : Object => assets.Select(a => a.Value).OfType<T>().ToArray();
 
-        public Object[] LoadAllAssets() => LoadAllAssets<Object>();
-
         public string[] GetAllAssetNames() => assets.Select(a => a.Key).ToArray();
     }
 

@@ -37,8 +37,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public override string ToString() => name;
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -142,10 +140,6 @@ namespace UnityEngine
         {
             this.name = name;
             AddComponent<Transform>();
-        }
-
-        public GameObject() : this("New Game Object")
-        {
         }
 
         public Transform transform => (Transform)components[0];
@@ -263,8 +257,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
