@@ -8,7 +8,7 @@ namespace DrameVia.Example;
 
 public static class GameWorld
 {
-    public static readonly string[] Items = { "Amber", "Wood", "Stone", "Thunderstone", "GreydwarfEye", "Iron" };
+    private static readonly string[] Items = { "Amber", "Wood", "Stone", "Thunderstone", "GreydwarfEye", "Iron" };
     private static GameObject prefabRoot;
 
     public static Launch Plugin { get; private set; }

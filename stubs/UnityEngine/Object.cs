@@ -266,12 +266,14 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        private readonly Dictionary<string, float> invoked = new Dictionary<string, float>();
+        // The engine's frame loop is not rebuilt: a call scheduled for a later frame never comes.
+        public void Invoke(string methodName, float time)
+        {
+        }
 
-        // The engine's frame loop is not rebuilt: a call scheduled here is recorded with its time.
-        public void Invoke(string methodName, float time) => invoked[methodName] = Time.time + time;
-
-        public void CancelInvoke(string methodName) => invoked.Remove(methodName);
+        public void CancelInvoke(string methodName)
+        {
+        }
     }
 
     public class Transform : Component
