@@ -13,10 +13,9 @@ public static class GameWorld
 
     public static Launch Plugin { get; private set; }
 
-    public static Launch StartPlugin()
+    public static void StartPlugin()
     {
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Launch>();
-        return Plugin;
     }
 
     public static void Build()

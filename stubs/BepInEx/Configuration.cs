@@ -24,10 +24,11 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    written[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && equals > 0)
+                    written[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
         }
 

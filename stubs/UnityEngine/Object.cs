@@ -159,10 +159,16 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            Component component = Attach(type);
+            Wake(component);
+            return component;
+        }
+
+        private Component Attach(Type type)
+        {
             var component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
             components.Add(component);
-            Wake(component);
             return component;
         }
 
@@ -208,12 +214,7 @@ namespace UnityEngine
             clone.transform.localRotation = source.transform.localRotation;
             clone.transform.localScale = source.transform.localScale;
             foreach (var component in source.components.Skip(1))
-            {
-                var copy = (Component)Activator.CreateInstance(component.GetType(), true);
-                copy.owner = clone;
-                clone.components.Add(copy);
-                map[component] = copy;
-            }
+                map[component] = clone.Attach(component.GetType());
             foreach (var child in source.transform.children)
             {
                 var childClone = CloneTree(child.gameObject, map);
