@@ -11,6 +11,7 @@ namespace DrameVia
         private const string ZdoKeyPendingPlayerId = "bpp_pending_player_id";
 
         private ZNetView _nview;
+        private ZDOID _zdoId;
         private Piece _piece;
         private GameObject _connectionEffect;
         private bool _lastLinkedState;
@@ -63,6 +64,8 @@ namespace DrameVia
                 return;
             }
 
+            _zdoId = _nview.GetZDO().m_uid;
+
             // Assign portal ID on first creation
             EnsurePortalId();
 
@@ -88,7 +91,8 @@ namespace DrameVia
                 PortalPendingLinkManager.ClearByPortalId(thisId);
             }
 
-            if (!string.IsNullOrEmpty(thisId) && !string.IsNullOrEmpty(linkedId))
+            // A stone unloaded with its zone keeps its ZDO; only a removed one unlinks its partner.
+            if (!string.IsNullOrEmpty(thisId) && !string.IsNullOrEmpty(linkedId) && ZDOMan.instance.GetZDO(_zdoId) == null)
             {
                 var linked = FindPortalById(linkedId);
                 if (IsPortalUsable(linked) && linked.GetLinkedPortalId() == thisId)

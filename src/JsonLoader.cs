@@ -84,13 +84,21 @@ public class JsonLoader
         {
             var key = System.IO.Path.GetFileNameWithoutExtension(configPath);
 
-            var jsonText = System.IO.File.ReadAllText(configPath);
+            Dictionary<string, string> jsonLanguage;
+            try
+            {
+                var jsonText = System.IO.File.ReadAllText(configPath);
 
-            var jsonData = JsonMapper.ToObject(jsonText);
+                var jsonData = JsonMapper.ToObject(jsonText);
 
-            var jsonLanguage = new Dictionary<string, string>();
+                jsonLanguage = new Dictionary<string, string>();
 
-            foreach (string item in jsonData.Keys) jsonLanguage[item] = jsonData[item].ToString();
+                foreach (string item in jsonData.Keys) jsonLanguage[item] = jsonData[item].ToString();
+            }
+            catch (System.Exception)
+            {
+                jsonLanguage = null;
+            }
 
 
             if (jsonLanguage != null)

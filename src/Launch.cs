@@ -186,7 +186,7 @@ public class Launch : BaseUnityPlugin
 
         private static int SortByScore(Recipe p1, Recipe p2)
         {
-            if (p1.m_item == null) return 0;
+            if (p1.m_item == null) return p2.m_item == null ? 0 : -1;
             if (p2.m_item == null) return 1;
             return p1.m_item.name.CompareTo(p2.m_item.name);
         }

@@ -22,7 +22,7 @@ namespace DrameVia
 				Debug.LogWarning("SHADER LIST IS EMPTY!");
 				return null;
 			}
-			return shaders.Find(x => x.name == name);
+			return System.Array.Find(loadedShaders, x => x.name == name);
 		}
 
 		public static Shader GetShaderByName(string name)
@@ -153,7 +153,8 @@ namespace DrameVia
 			if (name.Contains("Standard Surface"))
 			{
 				result = name.Replace("Custom", "Particles");
-				result = result.Replace("Standard Surface2", "Standard Surface");
+				result = result.Replace("Standard Surface", "Standard Surface2");
+				result = result.Replace("Standard Surface22", "Standard Surface2");
 			}
 			if (name.Contains("Standard Unlit"))
 			{

@@ -98,7 +98,7 @@ namespace DrameVia
             artisian = FindStation("piece_artisanstation");
 			runeforge = FindStation("piece_runeforge_bal");
             magetable = FindStation("piece_magetable");
-            
+            tannery = FindStation("piece_tannery");
             fletcher = FindStation("piece_fletcher_bal");
             shamantable = FindStation("piece_shamantable_bal");
             

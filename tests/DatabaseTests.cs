@@ -48,6 +48,8 @@ public class DatabaseTests
                 power.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             var hammer = db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Assert.Single(hammer.m_pieces, x => x.name == "piece_obeliskPortal_bal");
+            TableMapper.setupTables(null, new List<GameObject> { World.Prefab("piece_tannery", typeof(CraftingStation)) });
+            Assert.NotNull(TableMapper.tannery);
         }
         finally
         {

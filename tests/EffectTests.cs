@@ -68,12 +68,13 @@ public class EffectTests
     public void ShaderFix_GivesModMaterialsTheGameShaders()
     {
         World.Start();
-        var game = Bundle("Custom/Piece", "Lux Lit Particles/ Bumped", "Particles/Standard Surface", "Particles/Standard Unlit2");
+        var game = Bundle("Custom/Piece", "Lux Lit Particles/ Bumped", "Particles/Standard Surface2", "Particles/Standard Unlit2");
         var mod = Bundle("Brivovel/Piece", "Brivovel/ Bumped", "Brivovel/Standard Surface2", "Brivovel/Standard Unlit", "Brivovel/Missing");
         var prefab = World.Prefab("mod_prefab", typeof(MeshRenderer));
         var materials = mod.LoadAllAssets<Shader>().Select(s => new Material(s)).ToArray();
         prefab.GetComponent<MeshRenderer>().sharedMaterials = materials;
         ShaderReplacment.Replace(prefab);
+        Assert.Same(game.LoadAsset<Shader>("s0"), ShaderReplacment.findShader("Custom/Piece"));
         string log = World.Log(ShaderReplacment.runMaterialFix);
         Assert.Equal(game.LoadAllAssets<Shader>().Append(mod.LoadAsset<Shader>("s4")), materials.Select(m => m.shader));
         Assert.Contains("Shader not found Custom/Missing", log);

@@ -141,8 +141,16 @@ public class PortalTests
         var (a, b, _) = LinkedPair();
         var player = World.NewPlayer();
         GameWorld.Use(b, player, KeyCode.LeftShift);
-        Object.Destroy(b.gameObject);
+        ZNetScene.instance.Destroy(b.gameObject);
         Assert.False(a.HasLinkedPortal());
         Assert.False(PortalPendingLinkManager.Has(player.GetPlayerID()));
+    }
+
+    [Fact]
+    public void UnloadedStone_KeepsThePartnersLink()
+    {
+        var (a, b, _) = LinkedPair();
+        Object.Destroy(b.gameObject);
+        Assert.True(a.HasLinkedPortal());
     }
 }

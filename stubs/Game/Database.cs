@@ -70,6 +70,15 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs)
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
+
+    // Removes a placed object for good, its ZDO with it; an object unloaded with its zone keeps its ZDO.
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null)
+            ZDOMan.instance.DestroyZDO(view.GetZDO());
+        Object.Destroy(go);
+    }
 }
 
 public class ZNet : MonoBehaviour
@@ -85,8 +94,32 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => m_dedicated;
 }
 
+public struct ZDOID
+{
+    public long m_id;
+}
+
+public class ZDOMan
+{
+    public static readonly ZDOMan instance = new ZDOMan();
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    private long m_nextId;
+
+    public ZDO CreateNewZDO()
+    {
+        var zdo = new ZDO { m_uid = new ZDOID { m_id = ++m_nextId } };
+        m_objectsByID[zdo.m_uid] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+
+    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+}
+
 public class ZDO
 {
+    public ZDOID m_uid;
     // The session of this machine; another machine's objects have other owners.
     public static readonly long LocalSessionID = System.DateTime.UtcNow.Ticks;
     private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
@@ -112,7 +145,7 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        m_zdo = new ZDO();
+        m_zdo = ZDOMan.instance.CreateNewZDO();
         m_zdo.SetOwner(ZDO.LocalSessionID);
     }
 
