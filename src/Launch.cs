@@ -24,7 +24,7 @@ public class Launch : BaseUnityPlugin
 
         private static void Postfix(AudioMan __instance)
         {
-            var itemPrefabs = new List<List<GameObject>>
+            var prefabLists = new List<List<GameObject>>
             {
                 modResourceLoader.itemPrefabs,
                 modResourceLoader.buildPrefabs,
@@ -32,10 +32,10 @@ public class Launch : BaseUnityPlugin
                 modResourceLoader.vfxPrefabs,
                 modResourceLoader.vegetationPrefabs
             };
-            foreach (var x in itemPrefabs)
-            foreach (var y in x)
-            foreach (var aud in y.GetComponentsInChildren<AudioSource>(true))
-                aud.outputAudioMixerGroup = __instance.m_masterMixer.outputAudioMixerGroup;
+            foreach (var prefabs in prefabLists)
+            foreach (var prefab in prefabs)
+            foreach (var audioSource in prefab.GetComponentsInChildren<AudioSource>(true))
+                audioSource.outputAudioMixerGroup = __instance.m_masterMixer.outputAudioMixerGroup;
         }
     }
 
@@ -151,7 +151,7 @@ public class Launch : BaseUnityPlugin
 
     [HarmonyPatch(typeof(ObjectDB))]
     [HarmonyPatch("CopyOtherDB")]
-    public static class Object_CopyOtherDB_Path
+    public static class ObjectDB_CopyOtherDB_Patch
     {
         public static void Postfix()
         {
@@ -168,7 +168,7 @@ public class Launch : BaseUnityPlugin
 
     [HarmonyPatch(typeof(ObjectDB))]
     [HarmonyPatch("Awake")]
-    public static class ObjectDB_Awake_Path
+    public static class ObjectDB_Awake_Patch
     {
         public static void Postfix()
         {
@@ -181,10 +181,10 @@ public class Launch : BaseUnityPlugin
 
             databaseAddMethods.AddRecipes(modResourceLoader.recipes);
 
-            ObjectDB.instance.m_recipes.Sort(SortByScore);
+            ObjectDB.instance.m_recipes.Sort(SortByItemName);
         }
 
-        private static int SortByScore(Recipe p1, Recipe p2)
+        private static int SortByItemName(Recipe p1, Recipe p2)
         {
             if (p1.m_item == null) return p2.m_item == null ? 0 : -1;
             if (p2.m_item == null) return 1;
@@ -193,7 +193,7 @@ public class Launch : BaseUnityPlugin
     }
 
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
-    public static class ZNetScene_Awake_Path
+    public static class ZNetScene_Awake_Patch
     {
         public static void Prefix(ZNetScene __instance)
         {
