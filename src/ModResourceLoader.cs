@@ -29,10 +29,10 @@ namespace DrameVia
 		public void loadAssets()
 		{
 			assetBundle = GetAssetBundleFromResources("dramevia");
-			string _mainPath = "Assets/Custom/DrameVia/";
-			loadPieces(_mainPath);
-			loadItems(_mainPath);
-			loadOther(_mainPath);
+			string mainPath = "Assets/Custom/DrameVia/";
+			loadPieces(mainPath);
+			loadItems(mainPath);
+			loadOther(mainPath);
 		}
 
 		public void AddPrefabsToZnetScene(ZNetScene zNetScene)
@@ -138,16 +138,16 @@ namespace DrameVia
 			string[] list = new[] { "Hammer", "HammerIron", "HammerDverger", "HammerBlackmetal" };
 			GameObject hammer = zNetScene.m_prefabs.Find(x => x.name == "Hammer");
 			PieceTable pieceTable = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-			foreach (var VARIABLE in list)
+			foreach (var hammerName in list)
 			{
-				addBuildpiecesToOtherHammer(VARIABLE, pieceTable, zNetScene);
+				addBuildpiecesToOtherHammer(hammerName, pieceTable, zNetScene);
 			}
 
 			List<GameObject> buildPieces = pieceTable.m_pieces;
-			foreach (var VARIABLE in buildPrefabs)
+			foreach (var buildPrefab in buildPrefabs)
 			{
-				setupRavenGuide(VARIABLE, zNetScene.m_prefabs);
-				AddToBuildList(VARIABLE, buildPieces);
+				setupRavenGuide(buildPrefab, zNetScene.m_prefabs);
+				AddToBuildList(buildPrefab, buildPieces);
 			}
 			
 		}
@@ -192,9 +192,9 @@ namespace DrameVia
 		{
 			GameObject hammer = ObjectDB.instance.m_items.Find(x => x.name == "Hammer");
 			List<GameObject> buildPieces = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
-			foreach (var VARIABLE in buildPrefabs)
+			foreach (var buildPrefab in buildPrefabs)
 			{
-				AddToBuildList(VARIABLE, buildPieces);
+				AddToBuildList(buildPrefab, buildPieces);
 			}
 		}
 
@@ -212,9 +212,9 @@ namespace DrameVia
 			GameObject buildPiece = zNetScene.m_prefabs.Find(x => x.name == "Cultivator");
 			PieceTable pieceTable = buildPiece.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 			List<GameObject> buildPieces = pieceTable.m_pieces;
-			foreach (var VARIABLE in plantPrefabs)
+			foreach (var plantPrefab in plantPrefabs)
 			{
-				buildPieces.Add(VARIABLE);
+				buildPieces.Add(plantPrefab);
 			}
 		}
 		

@@ -32,9 +32,9 @@ namespace DrameVia
 
 		public static void debugShaderList(List<Shader> shadersRes)
 		{
-			foreach (var VARIABLE in shadersRes)
+			foreach (var shader in shadersRes)
 			{
-				Debug.LogWarning("SHADER NAME IS: " + VARIABLE.name);
+				Debug.LogWarning("SHADER NAME IS: " + shader.name);
 			}
 			debug = false;
 		}
