@@ -31,7 +31,7 @@ public class BuildPieceBuilder
 
     private void EditBuildPiece(GameObject gameObject)
     {
-        var piece = gameObject.gameObject.GetComponent<Piece>();
+        var piece = gameObject.GetComponent<Piece>();
         piece.m_resources = new Piece.Requirement[0];
         SetStation(piece, workbench);
 

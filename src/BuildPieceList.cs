@@ -1,5 +1,3 @@
-using DrameVia;
-
 namespace DrameVia
 {
     class BuildPieceList

@@ -47,7 +47,7 @@ namespace DrameVia
 
 			if (status != null)
 			{
-				if ((bool)(UnityEngine.Object)ObjectDB.instance.GetStatusEffect(status.m_nameHash))
+				if ((bool)ObjectDB.instance.GetStatusEffect(status.m_nameHash))
 				{
 					Debug.Log(Launch.projectName + ":  " + (status.name ?? "") + " - Status already in the game");
 				}
@@ -68,7 +68,7 @@ namespace DrameVia
 
 			if (recipe != null)
 			{
-				if ((bool)(UnityEngine.Object)ObjectDB.instance.m_recipes.Find(x => x.name == recipe.name))
+				if ((bool)ObjectDB.instance.m_recipes.Find(x => x.name == recipe.name))
 				{
 					Debug.Log(Launch.projectName + ":  " + recipe.name + " - Recipe with this name already in the Game");
 				}
@@ -91,7 +91,7 @@ namespace DrameVia
 			ItemDrop itemDrop = newPrefab.GetComponent<ItemDrop>();
 			if ((bool)itemDrop)
 			{
-				if ((bool)(UnityEngine.Object)ObjectDB.instance.GetItemPrefab(newPrefab.name))
+				if ((bool)ObjectDB.instance.GetItemPrefab(newPrefab.name))
 				{
 					Debug.LogWarning(Launch.projectName + ": " + newPrefab.name + " - ItemDrop already exist");
 					return;

@@ -341,7 +341,7 @@ namespace DrameVia
 			string[] effectList = new string[0];
 			foreach (var name in effectList)
 			{
-				StatusEffect status = (StatusEffect)assetBundle.LoadAsset<SE_Stats>((mainPath + "Status/" + name + ".asset"));
+				StatusEffect status = assetBundle.LoadAsset<SE_Stats>(mainPath + "Status/" + name + ".asset");
 				if (status == null)
 				{
 					Debug.LogWarning("Status not found: " + name);

@@ -51,7 +51,7 @@ namespace DrameVia
 
             foreach (GameObject item in newItems)
             {
-                if (this.toRecipe.Contains<string>(item.name))
+                if (this.toRecipe.Contains(item.name))
                 {
                     if (item.name == "SledgeStagbreakerNEW")
                     {
@@ -75,7 +75,7 @@ namespace DrameVia
             // Example: item CartBundleItemCargo_bal yields the recipe name
             // Recipe_CartBundleItemCargo_bal.
             newRecipe.name = $"Recipe_{item.name}";
-            newRecipe.m_item = (ItemDrop)item.GetComponent<ItemDrop>();
+            newRecipe.m_item = item.GetComponent<ItemDrop>();
             newRecipe.m_amount = 1;
             newRecipe.m_enabled = true;
             List<Piece.Requirement> reqlist = new List<Piece.Requirement>();
@@ -115,7 +115,7 @@ namespace DrameVia
             // case set.
             newRecipe.m_repairStation = newRecipe.m_craftingStation;
 
-            newRecipe.m_resources = reqlist.ToArray<Piece.Requirement>();
+            newRecipe.m_resources = reqlist.ToArray();
 
             return newRecipe;
         }

@@ -78,8 +78,7 @@ namespace DrameVia
 					}
 					else
 					{
-						var loadAllAssets = bundle.LoadAllAssets<Shader>();
-						assets = loadAllAssets;
+						assets = bundle.LoadAllAssets<Shader>();
 					}
 				}
 				catch (System.Exception)
