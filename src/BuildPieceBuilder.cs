@@ -72,8 +72,8 @@ public class BuildPieceBuilder
                 AddResources(piece, "CartBundleItemCargo_bal", 1);
                 piece.m_category = Piece.PieceCategory.Misc;
                 break;
-        case "piece_obeliskPortal_bal":       
-            SetStation(piece, stonecutter);
+            case "piece_obeliskPortal_bal":
+                SetStation(piece, stonecutter);
                 ApplyPortalRecipe(piece);
                 piece.m_category = Piece.PieceCategory.Misc;
                 break;
@@ -84,7 +84,7 @@ public class BuildPieceBuilder
     {
         if (!TryParsePortalRecipe(Launch.GetPortalBuildRecipe(), out var recipeResources))
         {
-            Debug.LogWarning(Launch.projectName + ": Invalid Portal.BuildRecipe config. Using default recipe: Stone:10,Thunderstone:2,GreydwarfEye:4,Iron:2");
+            Debug.LogWarning(Launch.projectName + ": Invalid Portal.BuildRecipe config. Using default recipe: " + Launch.DefaultPortalBuildRecipe);
             if (!TryParsePortalRecipe(Launch.DefaultPortalBuildRecipe, out recipeResources))
             {
                 Debug.LogError(Launch.projectName + ": Default portal recipe could not be resolved. Existing recipe was left unchanged.");
@@ -136,15 +136,15 @@ public class BuildPieceBuilder
         var seen = new HashSet<string>(System.StringComparer.Ordinal);
         foreach (var part in requirementParts)
         {
-            var split = part.Trim();
-            var amountSeparator = split.LastIndexOf(':');
-            if (amountSeparator <= 0 || amountSeparator >= split.Length - 1)
+            var entry = part.Trim();
+            var amountSeparator = entry.LastIndexOf(':');
+            if (amountSeparator <= 0 || amountSeparator >= entry.Length - 1)
             {
                 return false;
             }
 
-            var itemName = split.Substring(0, amountSeparator).Trim();
-            var amountText = split.Substring(amountSeparator + 1).Trim();
+            var itemName = entry.Substring(0, amountSeparator).Trim();
+            var amountText = entry.Substring(amountSeparator + 1).Trim();
             if (itemName.Length == 0 || !int.TryParse(amountText, out var amount) || amount <= 0 || !seen.Add(itemName))
             {
                 return false;
